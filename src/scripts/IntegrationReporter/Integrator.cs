@@ -478,7 +478,7 @@ namespace IntegrationReporter
                 }
                 else if (m_Sources.Count > 0 && m_Destinations.Count > 0)
                 {
-                    P4RecordSet diffRecordSet = m_P4.Run("diff2", "-q", "-t", "-b", (m_Sources[0] + "#head"), m_Destinations[0]);
+                    P4RecordSet diffRecordSet = m_P4.Run("diff2", "-q", "-t", (m_Sources[0] + "#head"), m_Destinations[0]);
                     List<DiffRecord> diffRecords = new List<DiffRecord>();
                     ParseDiffRecords(diffRecordSet, out diffRecords);
                     m_Report.DiffRecords.AddRange(diffRecords);

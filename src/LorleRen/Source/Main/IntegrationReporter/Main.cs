@@ -141,11 +141,12 @@ namespace IntegrationReporter
             {
                 LogError("Usage: [-branch <branch_specification>|-source <source integration path>] " +
                     "-destination <target integration path> " +
-                    "-xslFile <xsl_file> -cssfile <css_file> -outputfile <output HTML file> " +
+                    "-xslpath <XSL directory> -intermediatefile <report XML file> -outputpath <output HTML directory> " +
                     "[-description <addition changelist description>] " +
                     "[-submit] " +
                     "[-label <name>] " +
-                    "[-autoresolve|-saferesolve]");
+                    "[-norevert] [-reverse] [-cc] " +
+                    "[-autoresolve|-saferesolve|-accepttheirs|-acceptyours]");
                 return (-1);
             }                        
 
