@@ -206,7 +206,6 @@ namespace P4API
         {
             Usage(options.ContainsKey("-o") && files.Count == 1, "branch -o branchname");
             P4Record record = new P4Record();
-            record.Fields["Branch"] = files[0];
             record.ArrayFields["View"] = FindBranch(files[0]).View.ToArray();
             m_Result.RecordList.Add(record);
         }
@@ -319,7 +318,6 @@ namespace P4API
             record.Fields["change"] = change.Number.ToString();
             record.Fields["user"] = change.User;
             record.Fields["desc"] = change.Description;
-            record.Fields["status"] = change.Status;
             record.ArrayFields["depotFile"] = change.Files.Select(f => f.Path).ToArray();
             record.ArrayFields["rev"] = change.Files.Select(f => Rev(f.Path, change).ToString()).ToArray();
             record.ArrayFields["action"] = change.Files.Select(f => f.Action).ToArray();
@@ -418,10 +416,10 @@ namespace P4API
             if (spec[at] == '@')
             {
                 Label label = m_Depot.Labels.Find(l => l.Name == bounds[0]);
-                Int32 change;
-                if (label == null && !Int32.TryParse(bounds[0], out change))
+                if (label != null)
+                    range.Change = label.Change;
+                else if (!Int32.TryParse(bounds[0], out range.Change))
                     throw new RunException(spec + " - no such label '" + bounds[0] + "'.");
-                range.Change = label != null ? label.Change : Number(bounds[0]);
                 return range;
             }
             String high = bounds.Last().TrimStart('#');
