@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 using Xunit;
 
 namespace IntegrationReporter.Tests
@@ -88,6 +89,8 @@ namespace IntegrationReporter.Tests
             Assert.Equal("1235", (String)changelist.Attribute("BugNumber"));
             Assert.Equal(new[] { "true", "true" }, changelist.Descendants("File").Select(f => (String)f.Attribute("IsIntegrated")));
             Assert.Equal(new[] { "1234", "1235" }, report.Descendants("BugRecord").Select(b => (String)b.Attribute("BugNumber")));
+            IntegrationReport read = (IntegrationReport)new XmlSerializer(typeof(IntegrationReport)).Deserialize(Report().CreateReader());
+            Assert.Equal(new[] { 1, 1, 0, 0 }, new[] { read.ResolveRecords[1].Changes.Yours, read.ResolveRecords[1].Changes.Theirs, read.ResolveRecords[1].Changes.Both, read.ResolveRecords[1].Changes.Conflict });
 
             String html = File.ReadAllText(Path.Combine(m_Folder, "html", "IntegrationReport.html"));
             Assert.Contains("//depot/dev/c.txt", html);
@@ -106,6 +109,12 @@ namespace IntegrationReporter.Tests
 
             Assert.Equal(0, Run(out output, "-branch", "main-dev", "-reverse"));
             Assert.Empty(Report().Descendants("ResolveRecord"));
+
+            XDocument depot = Depot();
+            depot.Root.Element("Branch").AddFirst(new XElement("View", "//depot/main/tools/... //depot/dev/tools/..."));
+            depot.Save(Path.Combine(m_Folder, "depot.xml"));
+            Run(out output, "-branch", "main-dev", "-destination", Folder("main"));
+            Assert.Equal(2, Report().Descendants("ResolveRecord").Count());
         }
 
         [Fact]
@@ -166,6 +175,9 @@ namespace IntegrationReporter.Tests
             Assert.Contains("No changelist was submitted due to errors:", output);
             Assert.Contains("\tMerges still pending -- use 'resolve' to merge files.", output);
             Assert.Null(Change(6));
+
+            Assert.NotEqual(0, Run(out output, "-branch", "missing"));
+            Assert.Equal(5, Depot().Root.Elements("Change").Count());
         }
 
         [Fact]

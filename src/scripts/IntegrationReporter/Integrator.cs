@@ -205,7 +205,7 @@ namespace IntegrationReporter
                         String d = destination.ToLower();
                         // construct a test variant.
                         String lhsVariant = lhs.Replace("...", "");
-                        String destinationVariant = destination.Replace("...", "");
+                        String rhsVariant = rhs.Replace("...", "");
 
                         // left hand side.
                         if (String.Compare(lhs, d) == 0)
@@ -218,7 +218,7 @@ namespace IntegrationReporter
                         // hand side.
                         if (d.Contains(lhsVariant))
                             return (-1);
-                        if (d.Contains(destinationVariant))
+                        if (d.Contains(rhsVariant))
                             return 1;
                     }
                 }
@@ -282,6 +282,7 @@ namespace IntegrationReporter
                         if (mappingDirection == 0)
                         {
                             LogError("Unable to determine branch mapping direction.");
+                            RevertOnError();
                             return false;
                         }
                         else if (mappingDirection == 1)
@@ -321,6 +322,7 @@ namespace IntegrationReporter
                 {
                     LogError("An error has occurred trying to integrate.");
                     LogError(e.Message);
+                    RevertOnError();
                     return false;
                 }
             }
@@ -351,6 +353,7 @@ namespace IntegrationReporter
                 {
                     LogError("An error has occurred trying to integrate.");
                     LogError(e.Message);
+                    RevertOnError();
                     return false;
                 }
             }
@@ -397,6 +400,7 @@ namespace IntegrationReporter
                     if (!ParseResolveRecordSet(resolveRecordSet, out resolveRecords))
                     {
                         LogError("Unable to parse resolve records.");
+                        RevertOnError();
                         return false;
                     }
                     m_Report.ResolveRecords.AddRange(resolveRecords);
@@ -405,12 +409,14 @@ namespace IntegrationReporter
                 if (!ParseChangelists(m_Report.ResolveRecords))
                 {
                     LogError("Unable to parse changelist records.");
+                    RevertOnError();
                     return false;
                 }
 
                 if (!ParseBugFixes(m_Report.ChangelistRecords))
                 {
                     LogError("Unable to parse bug fix records.");
+                    RevertOnError();
                     return false;
                 }
             }
@@ -418,6 +424,7 @@ namespace IntegrationReporter
             {
                 LogError("An error has occurred trying to integrate.");
                 LogError(e.Message);
+                RevertOnError();
                 return false;
             }
 
@@ -492,6 +499,18 @@ namespace IntegrationReporter
 
             report = m_Report;
             return success;
+        }
+
+        /// <summary>
+        /// Revert and delete the pending changelist when an error stops the integration.
+        /// </summary>
+        private void RevertOnError()
+        {
+            if (Revert)
+            {
+                m_Changelist.Revert();
+                m_Changelist.Delete();
+            }
         }
 
         /// <summary>

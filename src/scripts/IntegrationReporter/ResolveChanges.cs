@@ -44,12 +44,14 @@ namespace IntegrationReporter
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            XmlSerializer xs = new XmlSerializer(this.GetType());
-            ResolveChanges obj = (ResolveChanges)xs.Deserialize(reader);
-            this.Yours = obj.Yours;
-            this.Theirs = obj.Theirs;
-            this.Both = obj.Both;
-            this.Conflict = obj.Conflict;
+            if (reader.GetAttribute("Yours") != null)
+            {
+                this.Yours = XmlConvert.ToInt32(reader.GetAttribute("Yours"));
+                this.Theirs = XmlConvert.ToInt32(reader.GetAttribute("Theirs"));
+                this.Both = XmlConvert.ToInt32(reader.GetAttribute("Both"));
+                this.Conflict = XmlConvert.ToInt32(reader.GetAttribute("Conflict"));
+            }
+            reader.Skip();
         }
 
         /// <summary>
