@@ -103,10 +103,10 @@ namespace IntegrationReporter
         /// Constructor.  Set the target filename and let the rest of
         /// the class initialize to a sentinal value.
         /// </summary>
-        /// <param name="sourceFilename">The target filename (the "source from" filename).</param>
-        public ResolveRecord(String sourceFilename)
+        /// <param name="targetFilename">The target filename (the "source from" filename).</param>
+        public ResolveRecord(String targetFilename)
         {
-            TargetFilename = sourceFilename;
+            TargetFilename = targetFilename;
             SourceFilename = null;
             ResolveStatus = ResolveResult.UNKNOWN;
             StartRevision = -1;
@@ -120,11 +120,11 @@ namespace IntegrationReporter
         /// let the rest of the class initialize to a sentinal value.
         /// </summary>
         /// <param name="targetFilename">The target filename (the "source from" filename).</param>
-        /// <param name="sourceTarget">The source filename (the "target to" filename)</param>
-        public ResolveRecord(String targetFilename, String sourceTarget)
+        /// <param name="sourceFilename">The source filename (the "target to" filename)</param>
+        public ResolveRecord(String targetFilename, String sourceFilename)
         {
             TargetFilename = targetFilename;
-            SourceFilename = sourceTarget;
+            SourceFilename = sourceFilename;
             ResolveStatus = ResolveResult.UNKNOWN;
             StartRevision = -1;
             EndRevision = -1;
