@@ -792,11 +792,10 @@ namespace IntegrationReporter
 
                     // Add this changelist to the bug fix record if the bug number exists
                     // already in the bug fix record list.
-                    Int32 bugNumberParse = Convert.ToInt32(changelistRecord.BugNumber);
                     Boolean bugNumberAdded = false;
                     foreach (BugRecord bugRecord in m_Report.BugRecords)
                     {
-                        if (bugRecord.BugNumber == bugNumberParse)
+                        if (bugRecord.BugNumber == bugNumber)
                         {
                             bugRecord.ChangelistNumbers.Add(changelistRecord.ChangelistNumber);
                             bugNumberAdded = true;
@@ -806,7 +805,7 @@ namespace IntegrationReporter
 
                     if (!bugNumberAdded)
                     {
-                        BugRecord bugRecord = new BugRecord(bugNumberParse);
+                        BugRecord bugRecord = new BugRecord(bugNumber);
                         bugRecord.ChangelistNumbers.Add(changelistRecord.ChangelistNumber);
                         m_Report.BugRecords.Add(bugRecord);
                     }
